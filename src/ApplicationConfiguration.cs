@@ -1,0 +1,10 @@
+/// <summary>
+/// Applies the process-wide Windows Forms settings; must run before any form or control is created.
+/// </summary>
+internal static class ApplicationConfiguration {
+    public static void Initialize() {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+    }
+}
