@@ -121,7 +121,7 @@ internal sealed class PlayerApplicationContext : ApplicationContext {
         // Failures while killing are ignored; WaitForExit gives up after three seconds.
         try { browserProcess.Kill(entireProcessTree: true); browserProcess.WaitForExit(3000); }
         catch { }
-        browserProcess.Dispose();
+        browserProcess?.Dispose();
         browserProcess = null;
     }
 
