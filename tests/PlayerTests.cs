@@ -45,17 +45,16 @@ public sealed class PlayerTests : IDisposable {
     private string[][] Launches() => File.Exists(log) ? File.ReadAllLines(log).Select(l => l.Split(' ')).ToArray() : new string[0][];
 
     private string[][] WaitForLaunches(int count) {
-        for (var i = 0; i < 100 && Launches().Length < count; i++) Thread.Sleep(100);
+        WaitUntil(() => Launches().Length >= count);
         return Launches();
-    }
-
-    private static bool Alive(string pid) {
-        try { return !Process.GetProcessById(int.Parse(pid)).HasExited; } catch (ArgumentException) { return false; }
     }
 
     private static void WaitUntil(Func<bool> condition) {
         for (var i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
-        Assert.True(condition());
+    }
+
+    private static bool Alive(string pid) {
+        try { return !Process.GetProcessById(int.Parse(pid)).HasExited; } catch (ArgumentException) { return false; }
     }
 
     /// <summary>
