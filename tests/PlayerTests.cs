@@ -112,22 +112,27 @@ public sealed class PlayerTests : IDisposable {
         AddBrowser(@"Google\Chrome\Application\chrome.exe");
         using var context = new PlayerApplicationContext();
         var field = typeof(PlayerApplicationContext).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        var items = ((NotifyIcon)field.GetValue(context)!).ContextMenuStrip.Items;
-        void Click(string text) => items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+        var icon = (NotifyIcon)field.GetValue(context)!;
+        void Click(string text) => icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
         var first = WaitForLaunches(1)[0][0];
 
         Click("Start / show player");
         Thread.Sleep(1000);
         Assert.Single(Launches());
 
-        Process.GetProcessById(int.Parse(first)).Kill();
+        Application.DoEvents();
+        var notices = 0;
+        icon.BalloonTipShown += (_, _) => notices++;
+        Click("Restart player");
+        Assert.False(Alive(first));
+        var second = WaitForLaunches(2)[1][0];
+        Application.DoEvents();
+        Assert.Equal(0, notices);
+
+        Process.GetProcessById(int.Parse(second)).Kill();
         var tracked = typeof(PlayerApplicationContext).GetField("browserProcess", BindingFlags.NonPublic | BindingFlags.Instance)!;
         WaitUntil(() => tracked.GetValue(context) is null);
         Click("Start / show player");
-        var second = WaitForLaunches(2)[1][0];
-
-        Click("Restart player");
-        Assert.False(Alive(second));
         var third = WaitForLaunches(3)[2][0];
 
         var exited = false;

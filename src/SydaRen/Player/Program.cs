@@ -93,8 +93,9 @@ internal sealed class PlayerApplicationContext : ApplicationContext {
     /// Exited may be raised on a thread-pool thread, not the UI thread.
     /// </summary>
     private void BrowserExited(object? sender, EventArgs e) {
-        browserProcess?.Dispose();
-        browserProcess = null;
+        // Only the tracked browser is cleared; one that StopBrowser took, or that a restart replaced, is left alone.
+        if (Interlocked.CompareExchange(ref browserProcess, null, sender as Process) != sender) return;
+        (sender as Process)?.Dispose();
         // Suppressed during exit so shutting down shows no stopped notice.
         if (!exiting) trayIcon.ShowBalloonTip(4000, "SydaRen Player stopped", "The display was closed. Double-click the SydaRen tray icon to start it again.", ToolTipIcon.Info);
     }
@@ -116,13 +117,14 @@ internal sealed class PlayerApplicationContext : ApplicationContext {
     }
 
     private void StopBrowser() {
+        // Taken out of the field first, so the Exited handler, on whichever thread it runs, leaves this browser alone.
+        var process = Interlocked.Exchange(ref browserProcess, null);
         // Returns early when nothing is running, so restart falls straight through to start.
-        if (browserProcess is null || browserProcess.HasExited) return;
+        if (process is null || process.HasExited) return;
         // Failures while killing are ignored; WaitForExit gives up after three seconds.
-        try { browserProcess.Kill(entireProcessTree: true); browserProcess.WaitForExit(3000); }
+        try { process.Kill(entireProcessTree: true); process.WaitForExit(3000); }
         catch { }
-        browserProcess?.Dispose();
-        browserProcess = null;
+        process.Dispose();
     }
 
     private static string? FindBrowser() {
